@@ -223,10 +223,7 @@ public class SettingsForm : Form {
         config.ApiUrl = txtApiUrl.Text.Trim();
         config.ShopCode = txtShopCode.Text.Trim();
         config.Token = txtToken.Text.Trim();
-        // The scale list is cleared before validation, so an invalid IP returns false with
-        // config.Scales already partly rebuilt in memory; only the file on disk keeps the old list
-        // until a later successful save.
-        config.Scales.Clear();
+        var scales = new List<ScaleInfo>();
         foreach (DataGridViewRow r in gridScales.Rows) {
             // The grid's trailing placeholder row for new entries is not real data and has to be
             // skipped.
@@ -241,7 +238,7 @@ public class SettingsForm : Form {
                 MessageBox.Show("Неверный IP-адрес: " + ip, "Проверьте весы", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
-            config.Scales.Add(new ScaleInfo(name, ip));
+            scales.Add(new ScaleInfo(name, ip));
         }
         // DIGI fields
         var d = config.Digi;
@@ -257,6 +254,8 @@ public class SettingsForm : Form {
             MessageBox.Show("Отдел — одна цифра (6)", "Проверьте настройки", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
         }
+        config.Scales.Clear();
+        config.Scales.AddRange(scales);
         d.BarcodePrefix = prefix;
         d.Department = dept;
         // Status and format fields fall back silently to the stored value when the text is not

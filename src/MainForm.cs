@@ -727,9 +727,9 @@ namespace DigiSync
             // the product list and the DigiSettings values.
             string pluHex = DigiPlu.BuildPlu(products, d.BarcodePrefix, d.Department, d.Protocol);
             // Presets are capped at the number of products. For example, PresetCount 50 with 12
-            // products gives 12 preset entries. Zero or a negative value turns presets off, and
-            // presetHex is then left null.
-            int presetCount = d.PresetCount > 0 ? Math.Min(products.Count, d.PresetCount) : 0;
+            // products gives 12 preset entries. Zero or a negative value, or SendPresets unchecked
+            // in the settings, turns presets off, and presetHex is then left null.
+            int presetCount = d.SendPresets && d.PresetCount > 0 ? Math.Min(products.Count, d.PresetCount) : 0;
             string presetHex = presetCount > 0 ? DigiPlu.BuildPreset(presetCount, d.PresetButton, d.Protocol) : null;
             const int totalSteps = 100;
             int step = 0;
