@@ -220,9 +220,6 @@ public class SettingsForm : Form {
     }
 
     bool DoSave() {
-        config.ApiUrl = txtApiUrl.Text.Trim();
-        config.ShopCode = txtShopCode.Text.Trim();
-        config.Token = txtToken.Text.Trim();
         var scales = new List<ScaleInfo>();
         foreach (DataGridViewRow r in gridScales.Rows) {
             // The grid's trailing placeholder row for new entries is not real data and has to be
@@ -254,6 +251,9 @@ public class SettingsForm : Form {
             MessageBox.Show("Отдел — одна цифра (6)", "Проверьте настройки", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
         }
+        config.ApiUrl = txtApiUrl.Text.Trim();
+        config.ShopCode = txtShopCode.Text.Trim();
+        config.Token = txtToken.Text.Trim();
         config.Scales.Clear();
         config.Scales.AddRange(scales);
         d.BarcodePrefix = prefix;
@@ -347,19 +347,20 @@ public class SettingsForm : Form {
             if (!DoSave()) return;
             log("Проверка подключения к " + config.ApiUrl + "...");
             string result = await Task.Run(() => {
-                var wc = new System.Net.WebClient();
-                wc.Encoding = System.Text.Encoding.UTF8;
-                wc.Headers["Content-Type"] = "application/json; charset=utf-8";
-                string body = Json.Serialize(new { shop_code = config.ShopCode, token = config.Token });
-                // A trailing slash on the URL is trimmed so the path does not become a double
-                // slash.
-                string resp = wc.UploadString(config.ApiUrl.TrimEnd('/') + "/api/scales-app/connect", "POST", body);
-                var dict = Json.ParseObject(resp);
-                if (Json.Bool(dict, "success"))
-                    return "OK! Магазин: " + Json.Str(dict, "shop_name")
-                        + ", весовых товаров: " + Json.Int(dict, "scales_products_count");
-                string err = Json.Str(dict, "error");
-                return "Ошибка: " + (err.Length > 0 ? err : "неизвестная");
+                using (var wc = new System.Net.WebClient()) {
+                    wc.Encoding = System.Text.Encoding.UTF8;
+                    wc.Headers["Content-Type"] = "application/json; charset=utf-8";
+                    string body = Json.Serialize(new { shop_code = config.ShopCode, token = config.Token });
+                    // A trailing slash on the URL is trimmed so the path does not become a double
+                    // slash.
+                    string resp = wc.UploadString(config.ApiUrl.TrimEnd('/') + "/api/scales-app/connect", "POST", body);
+                    var dict = Json.ParseObject(resp);
+                    if (Json.Bool(dict, "success"))
+                        return "OK! Магазин: " + Json.Str(dict, "shop_name")
+                            + ", весовых товаров: " + Json.Int(dict, "scales_products_count");
+                    string err = Json.Str(dict, "error");
+                    return "Ошибка: " + (err.Length > 0 ? err : "неизвестная");
+                }
             });
             log(result);
             // The icon is chosen by the "OK" prefix the worker puts on a success message, so that
