@@ -655,21 +655,23 @@ namespace DigiSync
                 // Any failure here, network or serialization, is swallowed, so a failed report
                 // never affects the sync result shown to the user. The shop code and token travel
                 // as headers on every report.
-                WebClient wc = new WebClient();
-                wc.Encoding = Encoding.UTF8;
-                wc.Headers["Content-Type"] = "application/json";
-                wc.Headers["X-Shop-Code"] = config.ShopCode;
-                wc.Headers["X-Scales-Token"] = config.Token;
-                string body = Json.Serialize(new
+                using (WebClient wc = new WebClient())
                 {
-                    product_count = products.Count,
-                    source = "DIGI SM-300",
-                    scales_ips = string.Join(", ", config.Scales.Select(s => s.Ip).ToArray()),
-                    status = successCount > 0 ? "success" : "error"
-                });
-                // Trailing slashes are trimmed from ApiUrl so a configured value like ".../" does
-                // not produce a double slash before /api.
-                wc.UploadString(config.ApiUrl.TrimEnd('/') + "/api/scales-app/sync-log", "POST", body);
+                    wc.Encoding = Encoding.UTF8;
+                    wc.Headers["Content-Type"] = "application/json";
+                    wc.Headers["X-Shop-Code"] = config.ShopCode;
+                    wc.Headers["X-Scales-Token"] = config.Token;
+                    string body = Json.Serialize(new
+                    {
+                        product_count = products.Count,
+                        source = "DIGI SM-300",
+                        scales_ips = string.Join(", ", config.Scales.Select(s => s.Ip).ToArray()),
+                        status = successCount > 0 ? "success" : "error"
+                    });
+                    // Trailing slashes are trimmed from ApiUrl so a configured value like ".../" does
+                    // not produce a double slash before /api.
+                    wc.UploadString(config.ApiUrl.TrimEnd('/') + "/api/scales-app/sync-log", "POST", body);
+                }
             }
             catch { /* not fatal */ }
         }
@@ -731,7 +733,7 @@ namespace DigiSync
             // in the settings, turns presets off, and presetHex is then left null.
             int presetCount = d.SendPresets && d.PresetCount > 0 ? Math.Min(products.Count, d.PresetCount) : 0;
             string presetHex = presetCount > 0 ? DigiPlu.BuildPreset(presetCount, d.PresetButton, d.Protocol) : null;
-            const int totalSteps = 100;
+            int totalSteps = config.Scales.Count * ((clearBefore ? 1 : 0) + 1 + (presetCount > 0 ? 1 : 0));
             int step = 0;
             int successCount = 0;
 
