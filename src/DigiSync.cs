@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace DigiSync {
@@ -347,8 +342,8 @@ public class SettingsForm : Form {
             if (!DoSave()) return;
             log("Проверка подключения к " + config.ApiUrl + "...");
             string result = await Task.Run(() => {
-                using (var wc = new System.Net.WebClient()) {
-                    wc.Encoding = System.Text.Encoding.UTF8;
+                using (var wc = new WebClient()) {
+                    wc.Encoding = Encoding.UTF8;
                     wc.Headers["Content-Type"] = "application/json; charset=utf-8";
                     string body = Json.Serialize(new { shop_code = config.ShopCode, token = config.Token });
                     // A trailing slash on the URL is trimmed so the path does not become a double
