@@ -52,16 +52,16 @@ public class SettingsForm : Form {
         txtShopCode = AddField(tbl, ref row, "Код магазина:", config.ShopCode);
         txtToken = AddField(tbl, ref row, "Токен:", config.Token);
 
-        var btnRow0 = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 2, 0, 2), AutoSize = true };
+        var connectionButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 2, 0, 2), AutoSize = true };
         var btnTest = MakeBtn("Проверить", Green, true);
         // Both the test and save buttons run DoSave, so saving happens whichever button is pressed
         // first.
         btnTest.Click += async (s, e) => await DoTestConnection();
-        var btnSave0 = MakeBtn("Сохранить", Green, false);
-        btnSave0.Click += (s, e) => DoSave();
-        btnRow0.Controls.Add(btnTest);
-        btnRow0.Controls.Add(btnSave0);
-        tbl.Controls.Add(btnRow0, 1, row);
+        var btnSaveConnection = MakeBtn("Сохранить", Green, false);
+        btnSaveConnection.Click += (s, e) => DoSave();
+        connectionButtons.Controls.Add(btnTest);
+        connectionButtons.Controls.Add(btnSaveConnection);
+        tbl.Controls.Add(connectionButtons, 1, row);
         row++;
 
         // === Scales ===
@@ -91,14 +91,14 @@ public class SettingsForm : Form {
         // Подсети для поиска — предзаполняем со всех сетевых карт ПК
         txtSubnets = AddField(tbl, ref row, "Подсети для поиска:", string.Join(", ", ScaleFinder.LocalSubnets().ConvertAll(x => x + "0").ToArray()));
 
-        var btnRow1 = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 2, 0, 2), AutoSize = true };
+        var findButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 2, 0, 2), AutoSize = true };
         var btnFind = MakeBtn("Найти весы в сети", Green, true);
         btnFind.Click += async (s, e) => await DoFindScales(btnFind);
         var btnAdapters = MakeBtn("Адаптеры ПК", Green, true);
         btnAdapters.Click += (s, e) => ShowAdapters();
-        btnRow1.Controls.Add(btnFind);
-        btnRow1.Controls.Add(btnAdapters);
-        tbl.Controls.Add(btnRow1, 1, row);
+        findButtons.Controls.Add(btnFind);
+        findButtons.Controls.Add(btnAdapters);
+        tbl.Controls.Add(findButtons, 1, row);
         row++;
 
         lblAdapters = new Label { ForeColor = Color.FromArgb(110, 118, 128), AutoSize = true, MaximumSize = new Size(500, 0),
@@ -134,11 +134,11 @@ public class SettingsForm : Form {
         // edited before saving.
         AddHint(tbl, ref row, "Этикетка: " + d.BarcodePrefix + " " + d.Department + "CCCC WWWWW X — касса BrivoRia читает именно этот формат. Байты статуса меняйте только по итогам проверки на весах.");
 
-        var btnRow2 = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 6, 0, 2), AutoSize = true };
+        var saveButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 6, 0, 2), AutoSize = true };
         var btnSave = MakeBtn("Сохранить", Green, false);
         btnSave.Click += (s, e) => DoSave();
-        btnRow2.Controls.Add(btnSave);
-        tbl.Controls.Add(btnRow2, 1, row);
+        saveButtons.Controls.Add(btnSave);
+        tbl.Controls.Add(saveButtons, 1, row);
         row++;
 
         Controls.Add(tbl);
@@ -225,8 +225,8 @@ public class SettingsForm : Form {
             // Rows with an empty IP are dropped without a message, so clearing the IP cell is the
             // way to remove a scale; a name without an IP is lost.
             if (ip.Length == 0) continue;
-            IPAddress _tmp;
-            if (!IPAddress.TryParse(ip, out _tmp)) {
+            IPAddress address;
+            if (!IPAddress.TryParse(ip, out address)) {
                 MessageBox.Show("Неверный IP-адрес: " + ip, "Проверьте весы", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
