@@ -612,13 +612,13 @@ namespace DigiSync
             try
             {
                 string json = await Task.Run(() => FetchProductsJson());
-                string serverHash, fileHash;
-                // A non-null serverHash is logged as the error text and ends the fetch with false.
+                string serverError, fileHash;
+                // A non-null serverError is logged as the error text and ends the fetch with false.
                 // In that case the existing list and grid are left untouched.
-                List<ScaleProduct> parsed = SyncCore.ParseProducts(json, out serverHash, out fileHash);
-                if (serverHash != null)
+                List<ScaleProduct> parsed = SyncCore.ParseProducts(json, out serverError, out fileHash);
+                if (serverError != null)
                 {
-                    Log("Ошибка: " + serverHash);
+                    Log("Ошибка: " + serverError);
                     return false;
                 }
                 // The list and the grid are cleared together and then refilled row by row. This

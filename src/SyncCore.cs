@@ -30,17 +30,17 @@ public static class SyncCore {
 
     /// <summary>
     /// Reads {success, products: [{plu, scales_plu, name, price, unit, barcode}]}. When the server
-    /// refuses, serverHash carries its error text and the list is empty; otherwise serverHash is null
+    /// refuses, serverError carries its error text and the list is empty; otherwise serverError is null
     /// and fileHash is the MD5 of the text received.
     /// </summary>
-    public static List<ScaleProduct> ParseProducts(string json, out string serverHash, out string fileHash) {
+    public static List<ScaleProduct> ParseProducts(string json, out string serverError, out string fileHash) {
         var list = new List<ScaleProduct>();
-        serverHash = null;
+        serverError = null;
         fileHash = null;
         Dictionary<string, object> root = Json.ParseObject(json);
         if (!Json.Bool(root, "success")) {
             string err = Json.Str(root, "error");
-            serverHash = err.Length > 0 ? err : "сервер не вернул список товаров";
+            serverError = err.Length > 0 ? err : "сервер не вернул список товаров";
             return list;
         }
         foreach (Dictionary<string, object> d in (root["products"] as ArrayList) ?? new ArrayList()) {

@@ -56,21 +56,21 @@ public class JobTests : IClassFixture<StandIns> {
 
     [Fact]
     public void ProductsLoadFromTheServerOrGiveItsError() {
-        string serverHash, fileHash;
-        List<ScaleProduct> products = SyncCore.ParseProducts(SyncCore.FetchProductsJson(Config("test-token-123")), out serverHash, out fileHash);
-        Assert.Null(serverHash);
+        string serverError, fileHash;
+        List<ScaleProduct> products = SyncCore.ParseProducts(SyncCore.FetchProductsJson(Config("test-token-123")), out serverError, out fileHash);
+        Assert.Null(serverError);
         Assert.Equal(new[] { 1, 2, 15, 27, 104, 205 }, products.Select(p => p.Plu));
         Assert.Equal("Пирожок с капустой", products.Last().Name);
 
-        products = SyncCore.ParseProducts(SyncCore.FetchProductsJson(Config("wrong")), out serverHash, out fileHash);
-        Assert.Equal("Неверный токен приложения весов", serverHash);
+        products = SyncCore.ParseProducts(SyncCore.FetchProductsJson(Config("wrong")), out serverError, out fileHash);
+        Assert.Equal("Неверный токен приложения весов", serverError);
     }
 
     [Fact]
     public void SyncWritesEachScaleGoesOnPastOneThatIsDownAndReadsBack() {
-        string serverHash, fileHash, file;
+        string serverError, fileHash, file;
         AppConfig config = Config("test-token-123");
-        List<ScaleProduct> products = SyncCore.ParseProducts(SyncCore.FetchProductsJson(config), out serverHash, out fileHash);
+        List<ScaleProduct> products = SyncCore.ParseProducts(SyncCore.FetchProductsJson(config), out serverError, out fileHash);
         DigiSettings d = config.Digi;
         string pluHex = DigiPlu.BuildPlu(products, d.BarcodePrefix, d.Department, d.Protocol);
         var wtcp = new DigiWtcp(stands.Dir, d.CommandTimeoutSec);
